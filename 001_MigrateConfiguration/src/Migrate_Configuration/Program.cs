@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Threading;
 using uOPCSuite.Common;
+using Serilog;
 namespace Migrate_Configuration
 {
     class Program
