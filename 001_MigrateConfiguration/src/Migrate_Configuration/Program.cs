@@ -28,9 +28,9 @@ namespace Migrate_Configuration
             string commitUrl = config["commiturl"];  
             string ConfigurationJSONPath = config["ConfigurationJsonLocation"];
             // Configurable settings from appsettings.json
-            string backupfilepath = config["BackupFilePath"];
+            string backupFolderPath = config["BackupFilePath"];
             string configexcelpath = config["ConfigFilePath"];
-            string p = "<SECRET_KEY>";
+            string secretKey = "<SECRET_KEY>";
 
             //sleep for 2 seconds to allow logger to initialize and previous instance to shutdown properly
             Thread.Sleep(2000);
@@ -38,16 +38,16 @@ namespace Migrate_Configuration
             if (File.Exists(configexcelpath))
             {
                 // Ensure the backup folder exists
-                if (!Directory.Exists(backupfilepath))
+                if (!Directory.Exists(backupFolderPath))
                 {
-                    Directory.CreateDirectory(backupfilepath);
+                    Directory.CreateDirectory(backupFolderPath);
                     Logger.LogInfo($"Created backup directory.");
                 }
 
                 // Build target backup file path
                 string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                 string backupFileName = $"Configuration_backup_{timestamp}.xlsx";
-                string backupFilePath = Path.Combine(backupfilepath, backupFileName);
+                string backupFilePath = Path.Combine(backupFolderPath, backupFileName);
 
                 File.Copy(configexcelpath, backupFilePath, overwrite: true);
                
@@ -76,7 +76,7 @@ namespace Migrate_Configuration
 
                     // Extract BaseURL
                     string httpsPort = configFromExternal["httpsPortNumber"];
-                    string externalp=configFromExternal["SecretKeyValue"];
+                    string externalSecretKey=configFromExternal["SecretKeyValue"];
                     if (!string.IsNullOrEmpty(httpsPort))
                     {
                         baseUrl = $"https://localhost:{httpsPort}";
@@ -84,9 +84,9 @@ namespace Migrate_Configuration
                     }
 
                     // AUTHENTICATE string
-                    if (!string.IsNullOrEmpty(externalp))
+                    if (!string.IsNullOrEmpty(externalSecretKey))
                     {
-                       p = externalp;
+                       secretKey = externalSecretKey;
                         Logger.LogInfo($"Using SecretKeyValue from external config.");
                     }
                 }
@@ -116,7 +116,7 @@ namespace Migrate_Configuration
             {
                 Logger.LogInfo("===== Starting Authentication Step =====");
 
-                var authPayload = new { authString = p };
+                var authPayload = new { authString = secretKey };
                
                 var authResponse = await httpClient.PostAsJsonAsync(baseUrl + authenticationUrl, authPayload);
                
