@@ -185,7 +185,7 @@ namespace Migrate_Configuration
 
             try
             {
-                var enumvalue = Enum.TryParse("Verbose",out Serilog.Events.LogEventLevel loglevel);
+                Enum.TryParse("Verbose",out Serilog.Events.LogEventLevel loglevel);
 
                 var loggingLevelSwitch = new Serilog.Core.LoggingLevelSwitch(Serilog.Events.LogEventLevel.Information)
                 {
